@@ -70,7 +70,7 @@ internal static class Svc
 
         Theme = ThemeCatalog.Resolve(Settings.Current);
 
-        Normal = new(AppPaths.ProfileDir, @private: false);
+        Normal = new(AppPaths.ProfileDir, isPrivate: false);
 
         // This only updates Theme and does not touch the window resources; ThemeService.Apply has
         // to be called for the chrome to change.
