@@ -6,14 +6,16 @@ namespace RenbeMex;
 
 internal static class WebViewExtensions
 {
-    /// <summary>Le contrôle WPF garde son CoreWebView2Controller dans une propriété interne de WebView2Base.</summary>
-    private static readonly PropertyInfo? ControllerProperty =
-        typeof(WebView2Base).GetProperty("CoreWebView2Controller", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+    private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+    /// <summary>Le contrôle WPF tient un WebView2Base (non public), qui garde le CoreWebView2Controller dans une propriété interne.</summary>
+    private static readonly FieldInfo? BaseField = typeof(WebView2).GetField("m_webview2Base", Members);
+    private static readonly PropertyInfo? ControllerProperty = BaseField?.FieldType.GetProperty("CoreWebView2Controller", Members);
 
     /// <summary>Le contrôleur du WebView2, null s'il n'est pas accessible.</summary>
     public static CoreWebView2Controller? GetController(this WebView2 view)
     {
-        try { return ControllerProperty?.GetValue(view) as CoreWebView2Controller; }
+        try { return ControllerProperty?.GetValue(BaseField!.GetValue(view)) as CoreWebView2Controller; }
         catch (Exception ex) { Log.Error("controller", ex); return null; }
     }
 }
