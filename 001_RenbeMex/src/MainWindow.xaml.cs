@@ -170,12 +170,13 @@ internal partial class MainWindow : Window, ITabHost
     private BrowserTab AddTab(string? url, int index, bool select)
     {
         var tab = new BrowserTab(_env, this);
-        tab.PropertyChanged += OnTabChanged;
         if (url is not null) tab.Navigate(url);
+        tab.PropertyChanged += OnTabChanged;
         _tabs.Insert(Math.Clamp(index, 0, _tabs.Count), tab);
         LayoutTabs();
+        // Select enregistre déjà la session.
         if (select) Select(tab);
-        SaveSession();
+        else SaveSession();
         return tab;
     }
 
@@ -213,13 +214,10 @@ internal partial class MainWindow : Window, ITabHost
         _tabs.RemoveAt(i);
         tab.Close();
         if (_tabs.Count == 0) { Close(); return; }
-        if (ReferenceEquals(_current, tab))
-        {
-            _current = null;
-            Select(_tabs[Math.Min(i, _tabs.Count - 1)]);
-        }
         LayoutTabs();
-        SaveSession();
+        if (!ReferenceEquals(_current, tab)) { SaveSession(); return; }
+        _current = null;
+        Select(_tabs[Math.Min(i, _tabs.Count - 1)]);
     }
 
     private void ReopenClosedTab()
