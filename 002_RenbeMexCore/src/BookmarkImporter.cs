@@ -1,6 +1,8 @@
+using System.Buffers.Binary;
 using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using K4os.Compression.LZ4;
 
 namespace RenbeMex.Core;
 
@@ -73,11 +75,12 @@ public static class BookmarkImporter
 
     /// <summary>
     /// Fichier « Bookmarks » de Chromium (barre → racine dans la barre, autres et synchronisés → racine ;
-    /// date_added en microsecondes depuis 1601) ou sauvegarde JSON de Firefox (barre d'outils → barre).
+    /// date_added en microsecondes depuis 1601) ou sauvegarde JSON de Firefox (barre d'outils → barre),
+    /// telle quelle ou compressée en mozLz4 (*.jsonlz4).
     /// </summary>
     public static List<ImportItem> ReadChromiumFile(string path, out int skipped)
     {
-        using var doc = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions { AllowTrailingCommas = true });
+        using var doc = JsonDocument.Parse(ReadJsonText(path), new JsonDocumentOptions { AllowTrailingCommas = true });
         var root = doc.RootElement;
         var items = new List<ImportItem>();
         skipped = 0;
@@ -94,6 +97,27 @@ public static class BookmarkImporter
         }
         else throw new InvalidDataException("Format de favoris JSON inconnu.");
         return items;
+    }
+
+    private static readonly byte[] MozLz4Magic = "mozLz40\0"u8.ToArray();
+
+    /// <summary>
+    /// Le texte du fichier. Une sauvegarde mozLz4 : la signature sur 8 octets, la taille décompressée
+    /// (4 octets, petit-boutiste), puis un bloc LZ4.
+    /// </summary>
+    private static string ReadJsonText(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        if (bytes.AsSpan().StartsWith(MozLz4Magic))
+        {
+            var size = bytes.Length >= 12 ? BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(8, 4)) : -1;
+            var json = new byte[Math.Max(size, 0)];
+            if (size < 0 || LZ4Codec.Decode(bytes.AsSpan(12), json) != size)
+                throw new InvalidDataException("Sauvegarde mozLz4 tronquée ou endommagée.");
+            bytes = json;
+        }
+        using var reader = new StreamReader(new MemoryStream(bytes));
+        return reader.ReadToEnd();
     }
 
     private static void WalkChromium(JsonElement folder, string path, bool inBar, List<ImportItem> items, ref int skipped)

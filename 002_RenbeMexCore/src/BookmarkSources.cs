@@ -1,9 +1,12 @@
 namespace RenbeMex.Core;
 
-/// <summary>Un fichier « Bookmarks » d'un profil de navigateur installé.</summary>
+/// <summary>Le fichier de favoris d'un profil de navigateur installé.</summary>
 public sealed record BookmarkSource(string Id, string Browser, string Profile, string Path);
 
-/// <summary>Détection des favoris des navigateurs de la famille Chromium, un fichier par profil.</summary>
+/// <summary>
+/// Détection des favoris des navigateurs installés, un fichier par profil : « Bookmarks » pour la famille
+/// Chromium, la dernière sauvegarde automatique (bookmarkbackups/*.jsonlz4) pour Firefox.
+/// </summary>
 public static class BookmarkSources
 {
     public static List<BookmarkSource> Discover(string localAppData, string roamingAppData)
@@ -32,6 +35,19 @@ public static class BookmarkSources
                 if (!File.Exists(file)) continue;
                 var profile = b.Flat ? "Default" : Path.GetFileName(dir);
                 found.Add(new BookmarkSource(b.Id + ":" + profile, b.Name, profile, file));
+            }
+        }
+        var firefox = Path.Combine(roamingAppData, "Mozilla", "Firefox", "Profiles");
+        if (Directory.Exists(firefox))
+        {
+            foreach (var dir in Directory.EnumerateDirectories(firefox).OrderBy(d => d, StringComparer.Ordinal))
+            {
+                var backups = Path.Combine(dir, "bookmarkbackups");
+                if (!Directory.Exists(backups)) continue;
+                var newest = new DirectoryInfo(backups).EnumerateFiles("*.jsonlz4").MaxBy(f => f.LastWriteTimeUtc);
+                if (newest is null) continue;
+                var profile = Path.GetFileName(dir);
+                found.Add(new BookmarkSource("firefox:" + profile, "Mozilla Firefox", profile, newest.FullName));
             }
         }
         return found;

@@ -61,6 +61,9 @@ public sealed class BookmarkImporterTests : IDisposable
         File.WriteAllText(broken, "{ \"roots\": ");
         Assert.ThrowsAny<System.Text.Json.JsonException>(() => BookmarkImporter.ReadChromiumFile(broken, out _));
         Assert.Throws<FileNotFoundException>(() => BookmarkImporter.ReadHtmlFile(_dir.File("absent.html"), out _));
+        var truncated = _dir.File("coupe.jsonlz4");
+        File.WriteAllBytes(truncated, MozLz4("""{ "children": [] }""")[..^4]);
+        Assert.Throws<InvalidDataException>(() => BookmarkImporter.ReadChromiumFile(truncated, out _));
 
         var items = BookmarkImporter.ParseHtml("""
             <DL><p>
@@ -100,5 +103,40 @@ public sealed class BookmarkImporterTests : IDisposable
         Assert.Equal(("Google Chrome", "Profile 2"), (found[1].Browser, found[1].Profile));
         Assert.True(File.Exists(found[2].Path));
         Assert.Empty(BookmarkSources.Discover(Path.Combine(_dir.Path, "rien"), Path.Combine(_dir.Path, "rien")));
+    }
+
+    [Fact]
+    public void DiscoverOffersTheNewestFirefoxBackupAndReadsIt()
+    {
+        var roaming = Path.Combine(_dir.Path, "Roaming");
+        var backups = Path.Combine(roaming, "Mozilla", "Firefox", "Profiles", "ab12.default-release", "bookmarkbackups");
+        Directory.CreateDirectory(backups);
+        Directory.CreateDirectory(Path.Combine(roaming, "Mozilla", "Firefox", "Profiles", "vide.default"));
+        var old = Path.Combine(backups, "bookmarks-2026-11-01.jsonlz4");
+        File.WriteAllBytes(old, MozLz4("""{ "children": [] }"""));
+        File.SetLastWriteTimeUtc(old, new DateTime(2026, 11, 1, 0, 0, 0, DateTimeKind.Utc));
+        File.WriteAllBytes(Path.Combine(backups, "bookmarks-2026-12-01.jsonlz4"), MozLz4("""
+            { "guid": "root________", "type": "text/x-moz-place-container", "children": [
+                { "guid": "toolbar_____", "type": "text/x-moz-place-container", "children": [
+                    { "type": "text/x-moz-place", "title": "Barre", "uri": "https://bar.example" } ] },
+                { "guid": "unfiled_____", "type": "text/x-moz-place-container", "children": [
+                    { "type": "text/x-moz-place", "title": "Autre", "uri": "https://autre.example" } ] } ] }
+            """));
+
+        var source = Assert.Single(BookmarkSources.Discover(Path.Combine(_dir.Path, "Local"), roaming));
+
+        Assert.Equal(("firefox:ab12.default-release", "Mozilla Firefox", "ab12.default-release"), (source.Id, source.Browser, source.Profile));
+        Assert.EndsWith("bookmarks-2026-12-01.jsonlz4", source.Path);
+        var items = BookmarkImporter.ReadChromiumFile(source.Path, out _);
+        Assert.Equal(new[] { ("https://bar.example", true), ("https://autre.example", false) }, items.Select(i => (i.Url, i.InBar)));
+    }
+
+    /// <summary>Un fichier mozLz4 comme ceux de Firefox : signature, taille décompressée, bloc LZ4.</summary>
+    private static byte[] MozLz4(string json)
+    {
+        var data = System.Text.Encoding.UTF8.GetBytes(json);
+        var block = new byte[K4os.Compression.LZ4.LZ4Codec.MaximumOutputSize(data.Length)];
+        var n = K4os.Compression.LZ4.LZ4Codec.Encode(data, block);
+        return [.. "mozLz40\0"u8, .. BitConverter.GetBytes(data.Length), .. block.AsSpan(0, n)];
     }
 }
