@@ -82,11 +82,27 @@ public partial class App : Application
         // and base.OnExit still runs.
         try
         {
-            if (Svc.Settings.Current.ClearHistoryOnExit) Svc.History.Clear();
-            Svc.Flush();
+            ClearHistoryAndFlush();
             Updater.ApplyOnExit();   // if an update is ready, swap it in on close
         }
         catch (Exception ex) { Log.Error("exit", ex); }
         base.OnExit(e);
+    }
+
+    /// <summary>Le travail de sortie sur les magasins : l'historique effacé si demandé, puis les écritures en attente.</summary>
+    internal static void ClearHistoryAndFlush()
+    {
+        if (Svc.Settings.Current.ClearHistoryOnExit) Svc.History.Clear();
+        Svc.Flush();
+    }
+
+    /// <summary>
+    /// Relance RenbeMex : la nouvelle instance (--restarted) attend la sortie de celle-ci, puis reprend la
+    /// session. Les fenêtres se ferment normalement (session, effacements), et OnExit passe après la dernière.
+    /// </summary>
+    internal static void Restart()
+    {
+        System.Diagnostics.Process.Start(Environment.ProcessPath!, "--restarted");
+        foreach (var w in Browsers.ToList()) w.Close();
     }
 }

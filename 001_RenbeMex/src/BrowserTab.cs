@@ -53,13 +53,13 @@ internal sealed class BrowserTab : ObservableObject
             if (!Set(ref _url, value)) return;
             _pageHost = UrlUtil.HostOf(value);
             Raise(nameof(DisplayUrl)); Raise(nameof(IsInternal)); Raise(nameof(Tooltip)); Raise(nameof(FaviconLetter));
-            Raise(nameof(IsSecure)); Raise(nameof(IsHttp));
+            Raise(nameof(IsSecure)); Raise(nameof(IsHttp)); Raise(nameof(FaviconBrush));
         }
     }
     public WMedia.ImageSource? Favicon { get => _favicon; set { if (Set(ref _favicon, value)) Raise(nameof(HasFavicon)); } }
     public bool HasFavicon => _favicon is not null;
     public bool IsLoading { get => _isLoading; set => Set(ref _isLoading, value); }
-    public bool IsPinned { get => _isPinned; set { if (Set(ref _isPinned, value)) Raise(nameof(ShowTitle)); } }
+    public bool IsPinned { get => _isPinned; set { if (Set(ref _isPinned, value)) { Raise(nameof(ShowTitle)); Raise(nameof(ShowClose)); } } }
     public bool IsMuted { get => _isMuted; set => Set(ref _isMuted, value); }
     public bool IsPlayingAudio { get => _isPlayingAudio; set { if (Set(ref _isPlayingAudio, value)) Raise(nameof(ShowAudio)); } }
     public bool IsSleeping { get => _isSleeping; set => Set(ref _isSleeping, value); }
@@ -485,7 +485,8 @@ internal sealed class BrowserTab : ObservableObject
             // Frozen so the image can be shared across threads and cached.
             img.Freeze();
             Favicon = img;
-            FaviconCache.Store(_pageHost, ms.ToArray(), img);
+            // Private tabs do not add to the favicon cache.
+            if (!IsPrivate) FaviconCache.Store(_pageHost, ms.ToArray(), img);
         }
         catch (Exception ex) { Log.Error("favicon", ex); }
     }

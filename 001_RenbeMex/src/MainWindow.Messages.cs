@@ -82,8 +82,19 @@ internal partial class MainWindow
                     var line = await Updater.CheckAndDownloadAsync();
                     Reply("update-status", new { message = line, ready = Updater.IsReadyToRestart });
                     break;
-                case "update-restart":
+                case "update-restart" when Updater.IsReadyToRestart:
+                    // Velopack termine le processus aussitôt : ni OnClosed ni App.OnExit ne passeront.
+                    if (App.LastActiveNormal is { } normal)
+                    {
+                        normal.SaveSession();
+                        await normal.ClearProfileDataOnExitAsync();
+                    }
+                    App.ClearHistoryAndFlush();
                     Updater.ApplyAndRestart();
+                    break;
+                case "app-restart":
+                    // Après le retour de WebMessageReceived : fermer la fenêtre détruit le WebView2 qui l'a levé.
+                    _ = Dispatcher.BeginInvoke(App.Restart);
                     break;
                 case "engine-update":
                     var (done, message, newVersion) = await EngineUpdater.UpdateAsync();

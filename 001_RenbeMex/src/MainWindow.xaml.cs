@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using RenbeMex.Core;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace RenbeMex;
 
@@ -57,11 +58,6 @@ internal partial class MainWindow : Window, ITabHost
     {
         var list = urls.ToList();
         var s = Svc.Settings.Current;
-        if (list.Count > 0)
-        {
-            foreach (var url in list) AddTab(url, _tabs.Count, select: _tabs.Count == 0);
-            return Task.CompletedTask;
-        }
         var session = firstRun && !IsPrivate && s.Startup == "restore" ? Svc.Session.Load() : null;
         if (session is { Tabs.Count: > 0 })
         {
@@ -74,9 +70,11 @@ internal partial class MainWindow : Window, ITabHost
                 if (!string.IsNullOrWhiteSpace(saved.Title)) tab.Title = saved.Title;
             }
             LayoutTabs();
-            Select(_tabs[active]);
+            if (list.Count == 0) Select(_tabs[active]);
         }
-        else AddTab(s.Startup == "newtab" ? "eldevo://newtab" : s.HomePage, 0, select: true);
+        else if (list.Count == 0) AddTab(s.Startup == "newtab" ? "eldevo://newtab" : s.HomePage, 0, select: true);
+        // Les liens du lancement s'ajoutent après la session reprise ; le premier est sélectionné.
+        for (var i = 0; i < list.Count; i++) AddTab(list[i], _tabs.Count, select: i == 0);
         return Task.CompletedTask;
     }
 
@@ -133,7 +131,8 @@ internal partial class MainWindow : Window, ITabHost
         {
             case 0x54 when ctrl && shift: ReopenClosedTab(); return true;                 // Ctrl+Maj+T
             case 0x54 when ctrl: NewTab(); return true;                                    // Ctrl+T
-            case 0x57 when ctrl: if (_current is not null) CloseTab(_current); return true; // Ctrl+W
+            // Fermé après le retour d'AcceleratorKeyPressed, pas pendant : son WebView2 y est encore utilisé.
+            case 0x57 when ctrl: if (_current is { } open) Dispatcher.BeginInvoke(() => CloseTab(open)); return true; // Ctrl+W
             case 0x09 when ctrl: CycleTab(shift ? -1 : 1); return true;                    // Ctrl+Tab
             case 0x4C when ctrl: FocusAddress(); return true;                              // Ctrl+L
             case 0x46 when ctrl: ShowFind(); return true;                                  // Ctrl+F
@@ -159,6 +158,8 @@ internal partial class MainWindow : Window, ITabHost
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
+        // Le WebView2 d'un onglet relaie aussi ici les touches de sa page : BrowserTab les traite déjà.
+        if (e.OriginalSource is WebView2 view && _tabs.Any(t => ReferenceEquals(t.View, view))) return;
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var m = Keyboard.Modifiers;
         if (HandleShortcut((uint)KeyInterop.VirtualKeyFromKey(key), m.HasFlag(ModifierKeys.Control), m.HasFlag(ModifierKeys.Shift), m.HasFlag(ModifierKeys.Alt)))
@@ -212,8 +213,9 @@ internal partial class MainWindow : Window, ITabHost
         if (remember && !string.IsNullOrEmpty(tab.Url)) _closed.Push(new ClosedTab(tab.Url, tab.Title, tab.IsPinned));
         tab.PropertyChanged -= OnTabChanged;
         _tabs.RemoveAt(i);
+        // La dernière : sa vue vit jusqu'à la fermeture de la fenêtre, pour les effacements de sortie (OnClosing).
+        if (_tabs.Count == 0) { Closed += (_, _) => tab.Close(); Close(); return; }
         tab.Close();
-        if (_tabs.Count == 0) { Close(); return; }
         LayoutTabs();
         if (!ReferenceEquals(_current, tab)) { SaveSession(); return; }
         _current = null;
@@ -225,6 +227,7 @@ internal partial class MainWindow : Window, ITabHost
         if (!_closed.TryPop(out var closed)) return;
         var tab = AddTab(closed.Url, _tabs.Count, select: true);
         tab.IsPinned = closed.Pinned;
+        if (!string.IsNullOrWhiteSpace(closed.Title)) tab.Title = closed.Title;
         LayoutTabs();
     }
 
@@ -607,6 +610,33 @@ internal partial class MainWindow : Window, ITabHost
         BroadcastToInternalTabs("theme", Svc.Theme.ToCssVars());
         RefreshBookmarksBar();
     });
+
+    /// <summary>Les données du profil persistant à effacer en quittant (ClearCookiesOnExit, ClearCacheOnExit).</summary>
+    private static CoreWebView2BrowsingDataKinds ExitDataKinds(AppSettings s)
+        => (s.ClearCookiesOnExit ? CoreWebView2BrowsingDataKinds.Cookies : 0) | (s.ClearCacheOnExit ? CoreWebView2BrowsingDataKinds.DiskCache : 0);
+
+    /// <summary>Efface ces données par un CoreWebView2 encore vivant de cette fenêtre normale.</summary>
+    public async Task ClearProfileDataOnExitAsync()
+    {
+        var kinds = ExitDataKinds(Svc.Settings.Current);
+        var core = _current?.Core ?? _tabs.Select(t => t.Core).FirstOrDefault(c => c is not null);
+        if (IsPrivate || kinds == 0 || core is null) return;
+        try { await core.Profile.ClearBrowsingDataAsync(kinds); }
+        catch (Exception ex) { Log.Error("clear-on-exit", ex); }
+    }
+
+    private bool _profileCleared;
+
+    protected override async void OnClosing(CancelEventArgs e)
+    {
+        base.OnClosing(e);
+        // La dernière fenêtre normale : la fermeture attend les effacements, avant que les vues ne soient détruites.
+        if (e.Cancel || _profileCleared || IsPrivate || App.Browsers.Count(w => !w.IsPrivate) > 1 || ExitDataKinds(Svc.Settings.Current) == 0) return;
+        _profileCleared = true;
+        e.Cancel = true;
+        await ClearProfileDataOnExitAsync();
+        Close();
+    }
 
     protected override void OnClosed(EventArgs e)
     {

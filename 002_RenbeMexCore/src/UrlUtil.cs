@@ -34,7 +34,8 @@ public static class UrlUtil
 
     /// <summary>
     /// Texte tapé dans la barre d'adresse : une adresse (http(s), file:, eldevo://, ou un domaine nu
-    /// complété en https://) ou, à défaut, une recherche avec le moteur par défaut.
+    /// complété en https://) ou, à défaut, une recherche : avec le moteur dont le mot-clé ouvre le texte
+    /// (« yt chats »), sinon avec le moteur par défaut.
     /// </summary>
     public static ResolvedInput Resolve(string text, AppSettings settings)
     {
@@ -42,6 +43,12 @@ public static class UrlUtil
         if (IsHttp(t) || t.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) return new(t, false);
         if (InternalUrls.IsInternalScheme(t)) return new(InternalUrls.ToWeb(t), false);
         if (LooksLikeHost(t)) return new("https://" + t, false);
+        var space = t.IndexOf(' ');
+        if (space > 0 && SearchEngines.All(settings).FirstOrDefault(e => string.Equals(e.Keyword, t[..space], StringComparison.OrdinalIgnoreCase)) is { } keyed)
+        {
+            var query = t[(space + 1)..].Trim();
+            return new(keyed.BuildUrl(query), true, keyed, query);
+        }
         var engine = SearchEngines.Default(settings);
         return new(engine.BuildUrl(t), true, engine, t);
     }

@@ -28,6 +28,18 @@ public sealed class AddressAndThemeTests
     }
 
     [Fact]
+    public void KeywordFirstSearchesWithThatEngine()
+    {
+        var s = new AppSettings { CustomEngines = { new() { Id = "mien", Keyword = "m", Url = "https://find.example/?q={q}" } } };
+        var yt = UrlUtil.Resolve("YT chats  mignons", s);
+        Assert.Equal(("https://www.youtube.com/results?search_query=chats%20%20mignons", true, "youtube", "chats  mignons"),
+            (yt.Url, yt.IsSearch, yt.Engine!.Id, yt.Query));
+        Assert.Equal("https://find.example/?q=x", UrlUtil.Resolve("m x", s).Url);
+        Assert.Equal("https://duckduckgo.com/?q=yt", UrlUtil.Resolve("yt", s).Url);
+        Assert.Equal("https://duckduckgo.com/?q=ytb%20chats", UrlUtil.Resolve("ytb chats", s).Url);
+    }
+
+    [Fact]
     public void InternalPagesMapToTheirWebFormAndBack()
     {
         Assert.Equal("https://eldevo.example/newtab.html", InternalUrls.ToWeb("eldevo://newtab"));
