@@ -43,6 +43,12 @@ internal partial class MainWindow
                     var saved = Svc.Settings.Import(Arg("json"));
                     Reply("settings-saved", new { ok = saved, settings = Svc.Settings.ToJson() });
                     break;
+                // Accueil : le nom (facultatif, nettoyé par Sanitize), puis la page d'accueil.
+                case "welcome-done":
+                    Svc.Settings.Patch(new JsonObject { ["userName"] = Arg("name"), ["welcomeDone"] = true });
+                    tab.Navigate(Svc.Settings.Current.HomePage);
+                    _ = Dispatcher.BeginInvoke(PromptDefaultBrowser);
+                    break;
                 case "settings-reset":
                     Svc.Settings.Reset();
                     Reply("settings", Svc.Settings.ToJson());

@@ -75,7 +75,24 @@ internal partial class MainWindow : Window, ITabHost
         else if (list.Count == 0) AddTab(s.Startup == "newtab" ? "eldevo://newtab" : s.HomePage, 0, select: true);
         // Les liens du lancement s'ajoutent après la session reprise ; le premier est sélectionné.
         for (var i = 0; i < list.Count; i++) AddTab(list[i], _tabs.Count, select: i == 0);
+        // Première fenêtre normale : l'accueil tant qu'il n'est pas fait, puis la question du navigateur par défaut.
+        if (firstRun && !IsPrivate)
+        {
+            if (!s.WelcomeDone) AddTab("eldevo://welcome", _tabs.Count, select: true);
+            Dispatcher.BeginInvoke(PromptDefaultBrowser, DispatcherPriority.ApplicationIdle);
+        }
         return Task.CompletedTask;
+    }
+
+    /// <summary>Une seule fois, l'accueil fait : faire de RenbeMex le navigateur par défaut ?</summary>
+    private void PromptDefaultBrowser()
+    {
+        var s = Svc.Settings.Current;
+        if (!s.WelcomeDone || s.DefaultBrowserPrompted) return;
+        var yes = MessageBox.Show(this, "Faire de RenbeMex votre navigateur par défaut ?", "RenbeMex",
+            MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+        Svc.Settings.Patch(new System.Text.Json.Nodes.JsonObject { ["defaultBrowserPrompted"] = true });
+        if (yes) DefaultBrowser.RegisterAndOpenSettings();
     }
 
     public void OpenUrl(string url, bool newTab)
@@ -608,6 +625,8 @@ internal partial class MainWindow : Window, ITabHost
         ThemeService.Apply(Svc.Theme, s);
         foreach (var tab in _tabs) tab.ApplySettings(s);
         BroadcastToInternalTabs("theme", Svc.Theme.ToCssVars());
+        // La page Nouvel onglet suit les réglages qu'elle affiche.
+        BroadcastToInternalTabs("settings", Svc.Settings.ToJson());
         RefreshBookmarksBar();
     });
 

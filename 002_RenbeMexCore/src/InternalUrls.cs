@@ -45,6 +45,7 @@ public static class InternalUrls
         "" or "newtab" => "Nouvel onglet",
         "settings" => "Paramètres",
         "error" => "Page inaccessible",
+        "welcome" => "Bienvenue",
         _ => "RenbeMex",
     };
 }

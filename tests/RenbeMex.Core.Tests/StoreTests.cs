@@ -89,6 +89,11 @@ public sealed class StoreTests : IDisposable
         s.Reset();
         Assert.Equal(("Ana", "software"), (s.Current.UserName, s.Current.Theme));
         Assert.Equal(new[] { "*" }, raised);
+
+        // L'accueil : un nom d'espaces reste vide, et l'accueil fait survit à une réinitialisation.
+        s.Patch(JsonNode.Parse("""{ "userName": "   ", "welcomeDone": true }""")!.AsObject());
+        s.Reset();
+        Assert.Equal(("", true), (s.Current.UserName, s.Current.WelcomeDone));
     }
 
     [Fact]
