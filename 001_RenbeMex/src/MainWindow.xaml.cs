@@ -1,8 +1,10 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using RenbeMex.Core;
@@ -25,6 +27,11 @@ internal partial class MainWindow : Window, ITabHost
     private CancellationTokenSource? _suggestCts;
     private bool _fullscreen, _settingAddress;
     private (WindowStyle Style, WindowState State, ResizeMode Resize) _beforeFullscreen;
+    /// <summary>Largeur de la colonne des onglets à gauche, dépliée et repliée (les icônes seules).</summary>
+    private const double VerticalTabsWidth = 240, VerticalTabsCollapsedWidth = 48;
+    private WebView2? _sidebarView;
+    private Task? _sidebarInit;
+    private string? _sidebarAppId;
 
     public MainWindow(bool isPrivate)
     {
@@ -34,6 +41,7 @@ internal partial class MainWindow : Window, ITabHost
             : Svc.Normal;
         InitializeComponent();
         TabStrip.ItemsSource = _tabs;
+        VerticalTabs.ItemsSource = _tabs;
         App.Browsers.Add(this);
 
         Svc.Settings.Changed += OnSettingsChanged;
@@ -47,6 +55,7 @@ internal partial class MainWindow : Window, ITabHost
         RefreshBookmarksBar();
         RefreshDownloads();
         UpdateTitle();
+        ApplyLayout();
     }
 
     public bool IsPrivate { get; }
@@ -91,7 +100,7 @@ internal partial class MainWindow : Window, ITabHost
         if (!s.WelcomeDone || s.DefaultBrowserPrompted) return;
         var yes = MessageBox.Show(this, "Faire de RenbeMex votre navigateur par défaut ?", "RenbeMex",
             MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
-        Svc.Settings.Patch(new System.Text.Json.Nodes.JsonObject { ["defaultBrowserPrompted"] = true });
+        Svc.Settings.Patch(new JsonObject { ["defaultBrowserPrompted"] = true });
         if (yes) DefaultBrowser.RegisterAndOpenSettings();
     }
 
@@ -254,14 +263,23 @@ internal partial class MainWindow : Window, ITabHost
         Select(_tabs[(_tabs.IndexOf(_current) + step + _tabs.Count) % _tabs.Count]);
     }
 
-    /// <summary>Largeur des onglets : les épinglés restent étroits, les autres se partagent la bande.</summary>
+    /// <summary>
+    /// Largeur des onglets : les épinglés restent étroits, les autres se partagent la bande ; à gauche, tous
+    /// prennent la largeur de la colonne, sans titre ni bouton de fermeture quand elle est repliée.
+    /// </summary>
     private void LayoutTabs()
     {
+        var s = Svc.Settings.Current;
+        if (s.TabsPosition == "left")
+        {
+            foreach (var t in _tabs) { t.TabWidth = VerticalTabsPanel.Width - 8; t.ShowTitle = t.ShowClose = !s.VerticalTabsCollapsed; }
+            return;
+        }
         var pinned = _tabs.Count(t => t.IsPinned);
         var others = _tabs.Count - pinned;
         var room = TabStrip.ActualWidth - pinned * 44 - _tabs.Count * 4;
         var width = others > 0 && room > 0 ? Math.Clamp(room / others, 72, 220) : 220;
-        foreach (var t in _tabs) t.TabWidth = t.IsPinned ? 40 : width;
+        foreach (var t in _tabs) { t.TabWidth = t.IsPinned ? 40 : width; t.ShowTitle = t.ShowClose = true; }
     }
 
     private void OnTabChanged(object? sender, PropertyChangedEventArgs e)
@@ -339,6 +357,56 @@ internal partial class MainWindow : Window, ITabHost
 
     private void NewTab_Click(object sender, RoutedEventArgs e) => NewTab();
     private void TabStrip_SizeChanged(object sender, SizeChangedEventArgs e) => LayoutTabs();
+
+    private void CollapseTabs_Click(object sender, RoutedEventArgs e)
+        => Svc.Settings.Patch(new JsonObject { ["verticalTabsCollapsed"] = !Svc.Settings.Current.VerticalTabsCollapsed });
+
+    // ------------------------------------------------------------------ disposition et barre latérale
+
+    /// <summary>Onglets en haut ou à gauche, barre latérale d'applis et son panneau : selon les réglages, masqués en plein écran.</summary>
+    private void ApplyLayout()
+    {
+        var s = Svc.Settings.Current;
+        var left = s.TabsPosition == "left";
+        TabStripPanel.Visibility = left ? Visibility.Collapsed : Visibility.Visible;
+        VerticalTabsPanel.Visibility = left && !_fullscreen ? Visibility.Visible : Visibility.Collapsed;
+        VerticalTabsPanel.Width = s.VerticalTabsCollapsed ? VerticalTabsCollapsedWidth : VerticalTabsWidth;
+        SidebarAppsList.ItemsSource = s.SidebarApps.Select(a => new SidebarAppVm(a)).ToList();
+        SidebarAppsList.Visibility = s.ShowSidebar && !_fullscreen ? Visibility.Visible : Visibility.Collapsed;
+        var open = s.SidebarApps.Any(a => a.Id == _sidebarAppId);
+        SidebarPanel.Visibility = open && s.ShowSidebar && !_fullscreen ? Visibility.Visible : Visibility.Collapsed;
+        SidebarPanel.Width = s.SidebarPanelWidth;
+        LayoutTabs();
+    }
+
+    private async void SidebarApp_Click(object sender, RoutedEventArgs e)
+    {
+        if (((FrameworkElement)sender).DataContext is not SidebarAppVm app) return;
+        // L'appli ouverte se cache ; une autre prend sa place dans le même panneau.
+        _sidebarAppId = _sidebarAppId == app.Id ? null : app.Id;
+        ApplyLayout();
+        if (_sidebarAppId is null) return;
+        try
+        {
+            await (_sidebarInit ??= InitSidebarAsync());
+            if (_sidebarAppId == app.Id) _sidebarView!.CoreWebView2.Navigate(app.Url);
+        }
+        catch (Exception ex) { Log.Error("sidebar", ex); }
+    }
+
+    /// <summary>Le WebView2 du panneau, créé au premier usage sur l'environnement de la fenêtre (privé en privé).</summary>
+    private async Task InitSidebarAsync()
+    {
+        _sidebarView = new WebView2 { DefaultBackgroundColor = System.Drawing.ColorTranslator.FromHtml(Svc.Theme.Page) };
+        SidebarHost.Children.Add(_sidebarView);
+        await _sidebarView.EnsureCoreWebView2Async(await _env.GetAsync());
+    }
+
+    private void SidebarSplitter_DragDelta(object sender, DragDeltaEventArgs e)
+        => SidebarPanel.Width = Math.Clamp(SidebarPanel.Width - e.HorizontalChange, 280, 900);
+
+    private void SidebarSplitter_DragCompleted(object sender, DragCompletedEventArgs e)
+        => Svc.Settings.Patch(new JsonObject { ["sidebarPanelWidth"] = (int)SidebarPanel.Width });
 
     // ------------------------------------------------------------------ barre d'outils
 
@@ -601,6 +669,7 @@ internal partial class MainWindow : Window, ITabHost
         if (on == _fullscreen) return;
         _fullscreen = on;
         ChromePanel.Visibility = on ? Visibility.Collapsed : Visibility.Visible;
+        ApplyLayout();
         if (on)
         {
             _beforeFullscreen = (WindowStyle, WindowState, ResizeMode);
@@ -628,6 +697,7 @@ internal partial class MainWindow : Window, ITabHost
         // La page Nouvel onglet suit les réglages qu'elle affiche.
         BroadcastToInternalTabs("settings", Svc.Settings.ToJson());
         RefreshBookmarksBar();
+        ApplyLayout();
     });
 
     /// <summary>Les données du profil persistant à effacer en quittant (ClearCookiesOnExit, ClearCacheOnExit).</summary>
@@ -667,6 +737,7 @@ internal partial class MainWindow : Window, ITabHost
         Updater.ReadyChanged -= OnUpdateReady;
         _sleepTimer.Stop();
         foreach (var tab in _tabs) { tab.PropertyChanged -= OnTabChanged; tab.Close(); }
+        _sidebarView?.Dispose();
         App.Browsers.Remove(this);
         if (IsPrivate && !App.Browsers.Any(w => w.IsPrivate))
         {

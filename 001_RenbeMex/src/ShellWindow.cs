@@ -48,6 +48,18 @@ internal sealed class BookmarkVm
     public Brush Brush { get; }
 }
 
+/// <summary>
+/// Un bouton de la barre latérale : l'icône de l'appli, ou la première lettre de son nom.
+/// </summary>
+internal sealed class SidebarAppVm(RenbeMex.Core.SidebarApp app)
+{
+    public string Id => app.Id;
+    public string Name => app.Name;
+    public string Url => app.Url;
+    public string Glyph => !string.IsNullOrWhiteSpace(app.Icon) ? app.Icon.Trim()
+        : string.IsNullOrWhiteSpace(app.Name) ? "•" : char.ToUpperInvariant(app.Name.TrimStart()[0]).ToString();
+}
+
 internal sealed class DownloadVm
 {
     public DownloadVm(RenbeMex.Core.DownloadRecord r)
