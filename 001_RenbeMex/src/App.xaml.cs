@@ -83,7 +83,7 @@ public partial class App : Application
         try
         {
             ClearHistoryAndFlush();
-            Updater.ApplyOnExit();   // if an update is ready, swap it in on close
+            Updater.ApplyOnExit(_relaunch);   // if an update is ready, swap it in on close
         }
         catch (Exception ex) { Log.Error("exit", ex); }
         base.OnExit(e);
@@ -96,13 +96,18 @@ public partial class App : Application
         Svc.Flush();
     }
 
+    /// Set by Restart when an update is downloaded: the apply that OnExit starts relaunches the app.
+    static bool _relaunch;
+
     /// <summary>
     /// Relance RenbeMex : la nouvelle instance (--restarted) attend la sortie de celle-ci, puis reprend la
     /// session. Les fenêtres se ferment normalement (session, effacements), et OnExit passe après la dernière.
+    /// Une mise à jour téléchargée : aucune instance n'est lancée ici, l'installation de la sortie relance l'app.
     /// </summary>
     internal static void Restart()
     {
-        System.Diagnostics.Process.Start(Environment.ProcessPath!, "--restarted");
+        if (Updater.IsReadyToRestart) _relaunch = true;
+        else System.Diagnostics.Process.Start(Environment.ProcessPath!, "--restarted");
         foreach (var w in Browsers.ToList()) w.Close();
     }
 }

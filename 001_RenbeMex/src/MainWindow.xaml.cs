@@ -265,14 +265,15 @@ internal partial class MainWindow : Window, ITabHost
 
     /// <summary>
     /// Largeur des onglets : les épinglés restent étroits, les autres se partagent la bande ; à gauche, tous
-    /// prennent la largeur de la colonne, sans titre ni bouton de fermeture quand elle est repliée.
+    /// s'étirent sur la largeur que la colonne leur laisse (barre de défilement ôtée), sans titre ni bouton de
+    /// fermeture quand elle est repliée.
     /// </summary>
     private void LayoutTabs()
     {
         var s = Svc.Settings.Current;
         if (s.TabsPosition == "left")
         {
-            foreach (var t in _tabs) { t.TabWidth = VerticalTabsPanel.Width - 8; t.ShowTitle = t.ShowClose = !s.VerticalTabsCollapsed; }
+            foreach (var t in _tabs) { t.TabWidth = double.NaN; t.ShowTitle = t.ShowClose = !s.VerticalTabsCollapsed; }
             return;
         }
         var pinned = _tabs.Count(t => t.IsPinned);

@@ -268,10 +268,10 @@ internal static class Updater
     }
 
     /// <summary>Called on clean app exit: if an update was downloaded, apply it as the app closes.</summary>
-    public static void ApplyOnExit()
+    public static void ApplyOnExit(bool relaunch = false)
     {
-        // Waits for this process to exit, then applies the update with no UI and no relaunch.
-        try { if (_ready != null) Manager?.WaitExitThenApplyUpdates(_ready, silent: true, restart: false); }
+        // Waits for this process to exit, then applies the update with no UI; relaunches with --restarted when asked.
+        try { if (_ready != null) Manager?.WaitExitThenApplyUpdates(_ready, silent: true, restart: relaunch, restartArgs: relaunch ? ["--restarted"] : null); }
         catch (Exception ex) { Log.Error("updater-exit", ex); }
     }
 }
