@@ -133,6 +133,11 @@ public sealed class AdBlockEngine
             // Non-HTTPS URLs still count toward total and keep their slot number, so file names
             // stay tied to list position.
             if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) continue;
+            // Files are named by position, e.g. the third URL writes "list-3.txt", so
+            // reordering the URLs overwrites a different slot. A slot whose download fails keeps
+            // its earlier copy.
+            var path = Path.Combine(AppPaths.BlocklistDir, $"list-{total}.txt");
+            keep.Add(path);
             try
             {
                 using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
@@ -141,11 +146,7 @@ public sealed class AdBlockEngine
                 // full whatever its size.
                 if (resp.Content.Headers.ContentLength > 40_000_000) continue;
                 var text = await resp.Content.ReadAsStringAsync(ct);
-                // Files are named by position, e.g. the third URL writes "list-3.txt", so
-                // reordering the URLs overwrites a different slot.
-                var path = Path.Combine(AppPaths.BlocklistDir, $"list-{total}.txt");
                 await File.WriteAllTextAsync(path, text, ct);
-                keep.Add(path);
                 ok++;
             }
             catch (Exception) when (!ct.IsCancellationRequested) { }

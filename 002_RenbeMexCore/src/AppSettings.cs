@@ -189,8 +189,8 @@ public sealed class AppSettings
         Custom ??= new();
         // Host lists are trimmed, lowercased, stripped of blanks and deduplicated, so "
         // Ads.Example " and "ads.example" count as one entry.
-        BlockExtra = BlockExtra.Select(d => d.Trim().ToLowerInvariant()).Where(d => d.Length > 0).Distinct().ToList();
-        BlockAllowlist = BlockAllowlist.Select(d => d.Trim().ToLowerInvariant()).Where(d => d.Length > 0).Distinct().ToList();
+        BlockExtra = BlockExtra.Select(d => (d ?? "").Trim().ToLowerInvariant()).Where(d => d.Length > 0).Distinct().ToList();
+        BlockAllowlist = BlockAllowlist.Select(d => (d ?? "").Trim().ToLowerInvariant()).Where(d => d.Length > 0).Distinct().ToList();
 
         // Une couleur d'accent invalide retombe sur celle du thème.
         if (!ColorUtil.TryParse(AccentColor, out _)) AccentColor = "";

@@ -190,9 +190,10 @@ public sealed class BookmarkStore
             if (it.IsFolder)
             {
                 // The rename runs before the move, so MoveCore builds the target from the new
-                // title.
+                // title. A refused move still saves a rename already applied.
+                var oldTitle = it.Title;
                 if (title != null && !RenameFolderCore(it, title)) return false;
-                if (folder != null && !MoveCore(it, folder.Trim())) return false;
+                if (folder != null && !MoveCore(it, folder.Trim()) && it.Title == oldTitle) return false;
             }
             else
             {

@@ -44,7 +44,7 @@ public sealed class HistoryStore(string? path = null)
         {
             if (!_byUrl.TryGetValue(url, out var e))
             {
-                e = new HistoryEntry { Url = url };
+                e = new HistoryEntry { Url = url, LastVisitUtc = DateTime.UtcNow };
                 _byUrl[url] = e;
                 // Trimming happens right after an insert, so the number of entries can never stay
                 // above MaxEntries.

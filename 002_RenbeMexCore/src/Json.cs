@@ -41,6 +41,8 @@ public sealed class JsonFile<T> where T : class, new()
     private readonly string _path;
     private Timer? _timer;
     private Func<T>? _pending;
+    /// <summary>Bumped by each Save and each snapshot taken, so only the newest one is written.</summary>
+    private long _version;
     private readonly object _gate = new();
 
     public JsonFile(string path) => _path = path;
@@ -75,6 +77,7 @@ public sealed class JsonFile<T> where T : class, new()
             // This clears any queued snapshot so a pending timer tick cannot later overwrite this
             // write with older state.
             _pending = null;
+            _version++;
             WriteNow(JsonSerializer.Serialize(value, Json.Options));
         }
     }
@@ -96,16 +99,18 @@ public sealed class JsonFile<T> where T : class, new()
     public void Flush()
     {
         Func<T>? snap;
+        long version;
         // The snapshot is taken and cleared under the lock, so a concurrent Flush or timer tick
         // writes it at most once.
-        lock (_gate) { snap = _pending; _pending = null; }
+        lock (_gate) { snap = _pending; _pending = null; version = snap == null ? _version : ++_version; }
         if (snap == null) return;
         try
         {
             // Serialization runs outside the lock so a slow snapshot does not block SaveSoon
-            // callers. Only the file write is serialized.
+            // callers. Only the file write is serialized, and it is skipped when a newer Save or
+            // snapshot came meanwhile.
             var json = JsonSerializer.Serialize(snap(), Json.Options);
-            lock (_gate) { WriteNow(json); }
+            lock (_gate) { if (version == _version) WriteNow(json); }
         }
         catch (Exception) { } // jamais de dialogue pendant que l'utilisateur tape
     }

@@ -50,6 +50,8 @@ public sealed class AdBlockEngineTests : IDisposable
         AppPaths.Override(_dir.Path);
         var stale = Path.Combine(AppPaths.BlocklistDir, "list-9.txt");
         File.WriteAllText(stale, "old.example");
+        var failed = Path.Combine(AppPaths.BlocklistDir, "list-3.txt");
+        File.WriteAllText(failed, "0.0.0.0 kept.example");
         var handler = new ListHandler();
         using var http = new HttpClient(handler);
         var engine = new AdBlockEngine();
@@ -60,10 +62,11 @@ public sealed class AdBlockEngineTests : IDisposable
             "http://insecure.example/list.txt", "https://lists.example/hosts.txt", "https://lists.example/absente.txt",
         }, http);
 
-        Assert.Equal((1, 2), (ok, total));
+        Assert.Equal((1, 3), (ok, total));
         Assert.Equal(new[] { "https://lists.example/hosts.txt", "https://lists.example/absente.txt" }, handler.Asked);
         Assert.True(engine.ShouldBlock("cdn.tracker.example", "page.example"));
         Assert.False(File.Exists(stale));
+        Assert.True(engine.ShouldBlock("kept.example", "page.example"));
         Assert.True(File.Exists(Path.Combine(AppPaths.BlocklistDir, "list-2.txt")));
     }
 

@@ -139,5 +139,16 @@ public sealed class StoreTests : IDisposable
         s.Flush();
         var tab = new SessionStore(path).Load().Tabs.Single();
         Assert.Equal(("https://a.example", true), (tab.Url, tab.Pinned));
+
+        // A flush still building an older snapshot does not overwrite a newer save.
+        using var inSnapshot = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        s.SaveSoon(() => { inSnapshot.Set(); release.Wait(); return new SessionData { Tabs = { new SessionTab { Url = "https://old.example" } } }; });
+        var older = Task.Run(s.Flush);
+        inSnapshot.Wait();
+        s.Save(new SessionData { Tabs = { new SessionTab { Url = "https://new.example" } } });
+        release.Set();
+        older.Wait();
+        Assert.Equal("https://new.example", new SessionStore(path).Load().Tabs.Single().Url);
     }
 }
