@@ -53,7 +53,7 @@ internal sealed class BrowserTab : ObservableObject
             if (!Set(ref _url, value)) return;
             _pageHost = UrlUtil.HostOf(value);
             Raise(nameof(DisplayUrl)); Raise(nameof(IsInternal)); Raise(nameof(Tooltip)); Raise(nameof(FaviconLetter));
-            Raise(nameof(IsSecure)); Raise(nameof(IsHttp)); Raise(nameof(FaviconBrush));
+            Raise(nameof(IsSecure)); Raise(nameof(IsHttp)); Raise(nameof(FaviconBrush)); Raise(nameof(PageHost));
         }
     }
     public WMedia.ImageSource? Favicon { get => _favicon; set { if (Set(ref _favicon, value)) Raise(nameof(HasFavicon)); } }
@@ -459,13 +459,17 @@ internal sealed class BrowserTab : ObservableObject
         var i = url.IndexOf("://", StringComparison.Ordinal);
         if (i < 0) return "";
         int start = i + 3, end = url.IndexOfAny(new[] { '/', ':', '?', '#' }, start);
-        var at = url.IndexOf('@', start, (end < 0 ? url.Length : end) - start);
+        // The user info may hold a ':' before its '@', so the '@' is looked for up to the path.
+        var stop = url.IndexOfAny(new[] { '/', '?', '#' }, start);
+        var at = url.IndexOf('@', start, (stop < 0 ? url.Length : stop) - start);
         if (at >= 0) { start = at + 1; end = url.IndexOfAny(new[] { '/', ':', '?', '#' }, start); }
         return (end < 0 ? url[start..] : url[start..end]).ToLowerInvariant();
     }
 
     private async void OnFaviconChanged(object? sender, object e)
     {
+        // The host is captured before the awaits, so the icon is cached under the page it came from.
+        var host = _pageHost;
         try
         {
             if (IsInternal) { Favicon = AppIcons.Logo; return; }
@@ -486,7 +490,7 @@ internal sealed class BrowserTab : ObservableObject
             img.Freeze();
             Favicon = img;
             // Private tabs do not add to the favicon cache.
-            if (!IsPrivate) FaviconCache.Store(_pageHost, ms.ToArray(), img);
+            if (!IsPrivate) FaviconCache.Store(host, ms.ToArray(), img);
         }
         catch (Exception ex) { Log.Error("favicon", ex); }
     }

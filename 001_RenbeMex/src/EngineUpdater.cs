@@ -264,6 +264,8 @@ internal static class EngineUpdater
                 dwProvFlags = 0x00000010,       // WTD_REVOCATION_CHECK_NONE
             };
             var rc = WinVerifyTrust(IntPtr.Zero, action, ref data);
+            // Frees the path string that StructureToPtr copied into the buffer.
+            Marshal.DestroyStructure<WinTrustFileInfo>(ptr);
             // Only 0 means trusted. Any other code rejects the file.
             return rc == 0;
         }
