@@ -73,7 +73,7 @@ public static class AppPaths
     public static string FaviconDir => Ensure(Path.Combine(_baseOverride is not null
         ? _baseOverride : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenbeMexData"), "Favicons"));
 
-    public static string File_(string name) => Path.Combine(DataDir, name);
+    public static string DataFile(string name) => Path.Combine(DataDir, name);
 
     /// Default download folder: the "Downloads" folder in the user profile, falling back to Documents.
     public static string DefaultDownloadDir

@@ -200,7 +200,7 @@ public sealed class AppSettings
 /// <summary>Persistance des réglages avec diffusion aux onglets ouverts.</summary>
 public sealed class SettingsService(string? path = null)
 {
-    private readonly JsonFile<AppSettings> _file = new(path ?? AppPaths.File_("settings.json"));
+    private readonly JsonFile<AppSettings> _file = new(path ?? AppPaths.DataFile("settings.json"));
     public AppSettings Current { get; private set; } = new();
 
     /// <summary>(valeur courante, clés modifiées) — « * » = tout a changé (réinitialisation).</summary>

@@ -21,7 +21,7 @@ public sealed class BookmarkStore
     private readonly object _gate = new();
     private List<Bookmark> _items = new();
 
-    public BookmarkStore(string? path = null) => _file = new JsonFile<BookmarkData>(path ?? AppPaths.File_("bookmarks.json"));
+    public BookmarkStore(string? path = null) => _file = new JsonFile<BookmarkData>(path ?? AppPaths.DataFile("bookmarks.json"));
 
     public event Action? Changed;
 

@@ -9,7 +9,7 @@ public sealed class DownloadStore
     private List<DownloadRecord> _items = new();
 
     public DownloadStore(string? path = null) =>
-        _file = new JsonFile<DownloadData>(path ?? AppPaths.File_("downloads.json"));
+        _file = new JsonFile<DownloadData>(path ?? AppPaths.DataFile("downloads.json"));
 
     /// <summary>Fires after any change.</summary>
     public event Action? Changed;

@@ -16,7 +16,7 @@ public sealed class HistoryStore(string? path = null)
     /// The history cap; going past it drops the oldest entries, see Trim.
     /// </summary>
     private const int MaxEntries = 20000;
-    private readonly JsonFile<HistoryData> _file = new(path ?? AppPaths.File_("history.json"));
+    private readonly JsonFile<HistoryData> _file = new(path ?? AppPaths.DataFile("history.json"));
     private readonly object _gate = new();
     /// <summary>
     /// Addresses are matched without regard to case, so pages differing only in letter case share

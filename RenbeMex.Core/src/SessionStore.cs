@@ -9,7 +9,7 @@ public sealed class SessionTab
 
 public sealed class SessionStore(string? path = null)
 {
-    private readonly JsonFile<SessionData> _file = new(path ?? AppPaths.File_("session.json"));
+    private readonly JsonFile<SessionData> _file = new(path ?? AppPaths.DataFile("session.json"));
 
     public SessionData Load() => _file.Load();
     /// <summary>
