@@ -1,7 +1,4 @@
 using System.Globalization;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json.Nodes;
 
 namespace RenbeMex.Core;
 

@@ -1,7 +1,5 @@
 using System;
-using System.Net.Http;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
@@ -25,14 +23,14 @@ namespace RenbeMex.Core
         public const long MaxSize = 2048L * 1024 * 1024;
 
         // Version + fichier validés ensemble, comme couple cohérent.
-        private static readonly System.Text.RegularExpressions.Regex FileRx = new(
+        private static readonly Regex FileRx = new(
             @"^Microsoft\.WebView2\.FixedVersionRuntime\.(\d+\.\d+\.\d+\.\d+)\.x64\.cab$",
-            System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-        private static readonly System.Text.RegularExpressions.Regex HashRx = new(
-            "^[0-9a-fA-F]{64}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+            RegexOptions.CultureInvariant);
+        private static readonly Regex HashRx = new(
+            "^[0-9a-fA-F]{64}$", RegexOptions.CultureInvariant);
 
         public string Version { get; set; } = "";
-        [System.Text.Json.Serialization.JsonPropertyName("file")]
+        [JsonPropertyName("file")]
         public string FileName { get; set; } = "";
         public string Sha256 { get; set; } = "";
         public long Size { get; set; }
@@ -45,12 +43,12 @@ namespace RenbeMex.Core
             {
                 // Json.Options is case-insensitive, and the explicit "file" name maps that key
                 // onto FileName, so "File" or "FILE" bind too.
-                var m = System.Text.Json.JsonSerializer.Deserialize<EngineManifest>(json, Json.Options);
+                var m = JsonSerializer.Deserialize<EngineManifest>(json, Json.Options);
                 // A manifest that parses but fails any Validate rule is treated the same as
                 // unreadable JSON, so callers only ever see null or a fully checked object.
                 return m != null && m.Validate() == null ? m : null;
             }
-            catch (System.Text.Json.JsonException) { return null; }
+            catch (JsonException) { return null; }
         }
 
         /// <summary>Premier refus éventuel. Le fichier est une frontière de

@@ -140,7 +140,7 @@ internal static class BookmarkImportService
             // Skips space, tab, LF and CR.
             while (i < n && (head[i] == 32 || head[i] == 9 || head[i] == 10 || head[i] == 13))
                 i++;
-            return i < n && head[i] == (byte)'{';
+            return i < n && head[i] == '{';
         }
         catch { return false; }
     }

@@ -109,11 +109,11 @@ internal sealed partial class BrowserEnvironment
             // folder to "<dir>.v125-yyyyMMdd-HHmmss".
             if (profileMajor == 0 || engineMajor == 0 || engineMajor >= profileMajor)
                 return;
-            string set = UserDataDir.TrimEnd('\\', '/') + ".v" + profileMajor
+            string aside = UserDataDir.TrimEnd('\\', '/') + ".v" + profileMajor
                          + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
             // If the move fails, the error is logged and the profile stays where it was.
-            Directory.Move(UserDataDir, set);
-            Log.Write($"[profile] moteur {engineMajor} < {profileMajor} : ancien profil mis de côté ({set})");
+            Directory.Move(UserDataDir, aside);
+            Log.Write($"[profile] moteur {engineMajor} < {profileMajor} : ancien profil mis de côté ({aside})");
         }
         catch (Exception ex)
         {

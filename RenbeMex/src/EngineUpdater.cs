@@ -45,15 +45,15 @@ internal static class EngineUpdater
     /// première clé restrictive trouvée (vide si aucune).</returns>
     public static Policy ReadPolicy()
     {
-        var sous = new[] {
+        var paths = new[] {
             @"SOFTWARE\Policies\Microsoft\EdgeUpdate",
             @"SOFTWARE\WOW6432Node\Policies\Microsoft\EdgeUpdate"
         };
         // Only DWORD values, read back as int, count. A missing value or one of another type gives
         // null.
-        int? Get(RegistryKey k, string name) => k.GetValue(name) is int v ? v : (int?)null;
+        int? Get(RegistryKey k, string name) => k.GetValue(name) is int v ? v : null;
 
-        foreach (var path in sous)
+        foreach (var path in paths)
         {
             try
             {

@@ -136,7 +136,7 @@ public static class Program
             try { mutex.ReleaseMutex(); } catch { }
             return code;
         }
-        finally { mutex?.Dispose(); }
+        finally { mutex.Dispose(); }
     }
 
     /// <summary>
@@ -239,7 +239,7 @@ static class SingleInstance
                         // Runs on a thread-pool thread, not the UI thread.
                         onRequest(req);
                     }
-                    finally { if (server != null) await server.DisposeAsync(); }
+                    finally { await server.DisposeAsync(); }
                 }
                 catch (OperationCanceledException) { break; }
                 catch (Exception ex)

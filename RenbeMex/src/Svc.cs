@@ -146,9 +146,9 @@ internal static class ThemeService
         freeze("AccentBorderBrush", new System.Windows.Media.SolidColorBrush(tint(0x6E)));
         // Lighter and darker accent variants.
         var light = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(
-            RenbeMex.Core.ColorUtil.Mix(t.Accent, "#FFFFFF", 0.35));
+            ColorUtil.Mix(t.Accent, "#FFFFFF", 0.35));
         var deep = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(
-            RenbeMex.Core.ColorUtil.Mix(t.Accent, "#000000", 0.42));
+            ColorUtil.Mix(t.Accent, "#000000", 0.42));
         freeze("AccentLightBrush", new System.Windows.Media.SolidColorBrush(light));
         freeze("AccentGradientBrush", new System.Windows.Media.LinearGradientBrush(accent, deep, 45));
         // Each channel is scaled separately; an accent of (200,100,50) gives (32,10,7) at alpha
